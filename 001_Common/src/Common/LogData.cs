@@ -1,0 +1,9 @@
+namespace Briderix.Common
+{
+  public class LogData : Data
+  {
+    public LogData()
+    {
+    }
+  }
+}

@@ -1,0 +1,7 @@
+namespace Briderix.Common {
+  public enum ProtectionLevel { 
+    None, 
+    Sign, 
+    EncryptAndSign
+  }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Briderix.Common
+{
+  public class ComponentErrorEventArgs
+  {
+    public ComponentErrorEventArgs(Exception exception)
+    {
+    }
+  }
+}

@@ -1,0 +1,9 @@
+using System.Security.Cryptography;
+
+namespace Licensing
+{
+    internal interface ICryptoTransformSource
+    {
+        ICryptoTransform GetCryptoTransform(bool encrypt);
+    }
+}

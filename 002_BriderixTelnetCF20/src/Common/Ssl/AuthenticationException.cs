@@ -1,0 +1,11 @@
+namespace Briderix.Common
+{
+	using System;
+	
+	public class AuthenticationException : SystemException
+	{
+		internal AuthenticationException(String message) : base(message)
+		{
+		}
+	}
+}

@@ -1,0 +1,6 @@
+using System.Net.Sockets;
+
+namespace Briderix.Common
+{
+	public delegate	bool	AccpetCallback(Socket socket);
+}

@@ -1,0 +1,4 @@
+namespace Briderix.Telnet
+{
+	public delegate	void	RexecThreadStart(Rexec rexec, object state);
+}
