@@ -110,7 +110,7 @@ namespace Briderix.Telnet
 			ThreadPool.QueueUserWorkItem(new WaitCallback(this.ProcessWorkItem),new ComponentBase.WorkItem(worker,new object[]{state}));
 		}
 		
-		internal override void RunWorker(ComponentBase.WorkItem worker)
+		internal override void RunWorkItem(ComponentBase.WorkItem worker)
 		{
 			(worker.Callback as RloginThreadStart)(this,worker.Arguments[0]);
 		}

@@ -102,7 +102,7 @@ namespace Briderix.Telnet
 			ThreadPool.QueueUserWorkItem(new WaitCallback(this.ProcessWorkItem),new ComponentBase.WorkItem(worker,new object[]{state}));
 		}
 		
-		internal override void RunWorker(ComponentBase.WorkItem work)
+		internal override void RunWorkItem(ComponentBase.WorkItem work)
 		{
 			(work.Callback as RshThreadStart)(this,work.Arguments[0]);
 		}

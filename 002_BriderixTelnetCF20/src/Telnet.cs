@@ -78,7 +78,7 @@ namespace Briderix.Common
 					ThreadPool.QueueUserWorkItem(new WaitCallback(pty_worker),null);
 					pty.Focus();
 				}
-				else if (State == ConnectionState.Disconnected)
+				else if (State == ConnectionState.Closed)
 					pty.KeyPress -= keyPressEvent;
 			}
 			base.OnStateChanged(e);	// Raise the "StateChanged" event
@@ -133,7 +133,7 @@ namespace Briderix.Telnet
 		/// <param name="e">The event arguments.</param>
 		protected override void OnStateChanged(System.EventArgs e)
 		{
-			if (State != ConnectionState.Disconnected)
+			if (State != ConnectionState.Closed)
 			{
 				// if we're connected, reset the option negotiation.
 				if (State == ConnectionState.Connected)
@@ -432,7 +432,7 @@ namespace Briderix.Telnet
 
 		private void SetOptionState(OptionCode code,OptionCollection options,OptionState optionState)
 		{
-			if (optionState == OptionState.Off && State == ConnectionState.Disconnected)
+			if (optionState == OptionState.Off && State == ConnectionState.Closed)
 				options.Remove(options.Find(code));
 			else
 			{
@@ -442,7 +442,7 @@ namespace Briderix.Telnet
 				else
 					o.State = optionState;
 			}
-			if (State != ConnectionState.Disconnected)
+			if (State != ConnectionState.Closed)
 				stream.SendInitialRequests();			
 		}
 		#endregion
@@ -458,7 +458,7 @@ namespace Briderix.Telnet
 			ThreadPool.QueueUserWorkItem(new WaitCallback(this.ProcessWorkItem),new ComponentBase.WorkItem(worker,new object[]{state}));
 		}
 		
-		internal override void RunWorker(ComponentBase.WorkItem work)
+		internal override void RunWorkItem(ComponentBase.WorkItem work)
 		{
 			(work.Callback as TelnetThreadStart)(this,work.Arguments[0]);
 		}

@@ -730,7 +730,7 @@ namespace Briderix.Common
                 byte[] authBuf = new byte[3 + Proxy.Username.Length + Proxy.Password.Length];
                 int count = 0;
 
-                authBuf[count++] = 0x05;
+                authBuf[count++] = 0x01; // username/password version (RFC 1929)
 
                 byte[] username = this.Encoding.GetBytes(this.Proxy.Username);
                 authBuf[count++] = (byte)username.Length;

@@ -440,6 +440,12 @@ namespace Licensing
 			SCHANNEL_CRED authData=new SCHANNEL_CRED();
 			authData.dwVersion = 4;//SCHANNEL_CRED.SCHANNEL_CRED_VERSION;
 			authData.grbitEnabledProtocols = Protocol;
+			if(certificate!=null)
+			{
+				authData.cCreds=1;
+				authData.paCred=Marshal.AllocHGlobal(IntPtr.Size);
+				Marshal.WriteIntPtr(authData.paCred,certificate.Handle);
+			}
 
 			CryptConstants credentialUse;
 			if(IsClient)
