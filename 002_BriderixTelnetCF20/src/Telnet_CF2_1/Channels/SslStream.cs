@@ -353,7 +353,7 @@ namespace Licensing
 
 			if(IsClient)
 			{
-			   hostNameMatch=_destinationHost== subject;
+			   hostNameMatch=Array.IndexOf(subject.Split(new string[]{", "},StringSplitOptions.None),"CN="+_destinationHost)>=0;
 			}
 
 			X509Chain chain=new X509Chain();
