@@ -66,6 +66,56 @@ namespace Briderix.Telnet.Tests
 		}
 
 		[Fact]
+		public void ClientReadsTheRecordThatCameWithTheHandshakeEnd()
+		{
+			using (Peer peer = new Peer(client =>
+			{
+				HoldingStream holding = new HoldingStream(client.GetStream());
+				SslStream ssl = new SslStream(holding, true);
+				ssl.AuthenticateAsServer(Certificate, false, SystemProtocols.Tls, false);
+				Peer.Send(ssl, "banner\n");
+				holding.Release();
+				Peer.ReadToEnd(client.GetStream());
+			}))
+			{
+				Rexec rexec = new Rexec();
+				rexec.ServerPort = peer.Port;
+				rexec.SocketOption.ReceiveTimeout = 5000;
+				rexec.Connect("127.0.0.1");
+				rexec.AuthenticateAsClient("localhost");
+
+				Assert.Equal("banner\n", rexec.Read("\n").ToString());
+				rexec.Close();
+				peer.Join();
+			}
+		}
+
+		[Fact]
+		public void WriteLongerThanARecordComesBackTheSame()
+		{
+			byte[] sent = new byte[40000];
+			new Random(1).NextBytes(sent);
+			using (Peer peer = new Peer(client =>
+			{
+				SslStream ssl = new SslStream(client.GetStream(), true);
+				ssl.AuthenticateAsServer(Certificate, false, SystemProtocols.Tls, false);
+				Peer.Send(ssl, Peer.ReadCount(ssl, sent.Length));
+			}))
+			{
+				Rexec rexec = new Rexec();
+				rexec.ServerPort = peer.Port;
+				rexec.SocketOption.ReceiveTimeout = 5000;
+				rexec.Connect("127.0.0.1");
+				rexec.AuthenticateAsClient("localhost");
+
+				rexec.Write(sent);
+				Assert.Equal(sent, Peer.ReadCount(rexec.GetStream(), sent.Length));
+				peer.Join();
+				rexec.Close();
+			}
+		}
+
+		[Fact]
 		public void ServerTakesTheClientCertificate()
 		{
 			using (Peer peer = new Peer(client =>
@@ -145,6 +195,53 @@ namespace Briderix.Telnet.Tests
 				rexec.Close();
 				peer.Join();
 			}
+		}
+
+		/// <summary>
+		/// Passes the first write on and holds the later ones, until Release sends them in one write.
+		/// </summary>
+		private sealed class HoldingStream : Stream
+		{
+			private readonly Stream inner;
+			private readonly MemoryStream held = new MemoryStream();
+			private bool passed;
+
+			internal HoldingStream(Stream inner)
+			{
+				this.inner = inner;
+			}
+
+			internal void Release()
+			{
+				inner.Write(held.ToArray(), 0, (int)held.Length);
+			}
+
+			public override void Write(byte[] buffer, int offset, int count)
+			{
+				if (passed)
+				{
+					held.Write(buffer, offset, count);
+				}
+				else
+				{
+					passed = true;
+					inner.Write(buffer, offset, count);
+				}
+			}
+
+			public override int Read(byte[] buffer, int offset, int count)
+			{
+				return inner.Read(buffer, offset, count);
+			}
+
+			public override bool CanRead { get { return true; } }
+			public override bool CanSeek { get { return false; } }
+			public override bool CanWrite { get { return true; } }
+			public override long Length { get { throw new NotSupportedException(); } }
+			public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+			public override void Flush() { }
+			public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+			public override void SetLength(long value) { throw new NotSupportedException(); }
 		}
 	}
 }

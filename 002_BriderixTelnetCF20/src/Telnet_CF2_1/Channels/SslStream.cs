@@ -190,7 +190,6 @@ namespace Licensing
 			trailerPtr=Marshal.AllocHGlobal(StreamSizes.cbTrailer);
 			writeBuffer=new byte[StreamSizes.cbMaximumMessage];
 
-			streamBuffer.SetLength(0);
 			outBuffer.SetLength(0);
 		}
 
@@ -782,6 +781,7 @@ namespace Licensing
 					int countToEncrypt=Math.Min(count,StreamSizes.cbMaximumMessage-StreamSizes.cbHeader-StreamSizes.cbTrailer);
 					Marshal.Copy(buffer,offset,messagePtr,countToEncrypt);
 					buffers[1].cbBuffer=countToEncrypt;
+					buffers[2].cbBuffer=StreamSizes.cbTrailer;
 					outSecBuffers.SetBuffers(buffers);
 					ThrowIfError(EncryptMessage(ref outSecBuffers));
 					buffers=outSecBuffers.GetBuffers();
