@@ -82,16 +82,13 @@ namespace Briderix.Telnet
 		public void Login(string username,string clientUsername)
 		{
 			int i = 0;
-			byte[] buffer = new byte[4 + clientUsername.Length + username.Length + terminalTypeSpeed.Length];
+			byte[] buffer = new byte[4 + Encoding.GetByteCount(clientUsername) + Encoding.GetByteCount(username) + Encoding.GetByteCount(terminalTypeSpeed)];
 			buffer[i++] = 0;
-			Array.Copy(Encoding.GetBytes(clientUsername),0,buffer,i,clientUsername.Length);
-			i += clientUsername.Length;
+			i += Encoding.GetBytes(clientUsername,0,clientUsername.Length,buffer,i);
 			buffer[i++] = 0;
-			Array.Copy(Encoding.GetBytes(username),0,buffer,i,username.Length);
-			i += username.Length;
+			i += Encoding.GetBytes(username,0,username.Length,buffer,i);
 			buffer[i++] = 0;
-			Array.Copy(Encoding.GetBytes(terminalTypeSpeed),0,buffer,i,terminalTypeSpeed.Length);
-			i += terminalTypeSpeed.Length;
+			i += Encoding.GetBytes(terminalTypeSpeed,0,terminalTypeSpeed.Length,buffer,i);
 			buffer[i++] = 0;
 			Write(buffer,0,buffer.Length);
 			Data data = Read(buffer,0,1);

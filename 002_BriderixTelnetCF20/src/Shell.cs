@@ -72,16 +72,13 @@ namespace Briderix.Telnet
 		public void Execute(string username,string command,string clientUsername)
 		{
 			int i = 0;
-			byte[] buffer = new byte[4 + clientUsername.Length + username.Length + command.Length];
+			byte[] buffer = new byte[4 + Encoding.GetByteCount(clientUsername) + Encoding.GetByteCount(username) + Encoding.GetByteCount(command)];
 			buffer[i++] = 0;
-			Array.Copy(Encoding.GetBytes(clientUsername),0,buffer,i,clientUsername.Length);
-			i += clientUsername.Length;
+			i += Encoding.GetBytes(clientUsername,0,clientUsername.Length,buffer,i);
 			buffer[i++] = 0;
-			Array.Copy(Encoding.GetBytes(username),0,buffer,i,username.Length);
-			i += username.Length;
+			i += Encoding.GetBytes(username,0,username.Length,buffer,i);
 			buffer[i++] = 0;
-			Array.Copy(Encoding.GetBytes(command),0,buffer,i,command.Length);
-			i += command.Length;
+			i += Encoding.GetBytes(command,0,command.Length,buffer,i);
 			buffer[i++] = 0;
 			Write(buffer);
 

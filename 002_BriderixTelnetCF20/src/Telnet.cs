@@ -167,7 +167,7 @@ namespace Briderix.Telnet
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove { commandReceivedEvent -= value; }
 		}
-		internal void RaiseCommandReceived(CommandEventArgs e)	{ OnCommand(e); }
+		internal void RaiseCommandReceived(CommandEventArgs e)	{ if (SynchronizingObject != null && SynchronizingObject.InvokeRequired) SynchronizingObject.Invoke(new WaitCallback(OnCommand), new object[]{e}); else OnCommand(e); }
 		private void OnCommand(object state) { OnCommandReceived(state as CommandEventArgs); }
 
 		/// <summary>
@@ -307,7 +307,7 @@ namespace Briderix.Telnet
 			{
 				Option opt = stream.ClientOptions.Find(OptionCode.WindowSize);
 				if (opt == null) return new Size(0,0);
-				return new Size(opt.SubOption[1],opt.SubOption[3]);
+				return new Size(opt.SubOption[0] * 0x100 + opt.SubOption[1],opt.SubOption[2] * 0x100 + opt.SubOption[3]);
 			}
 			set
 			{
@@ -319,9 +319,10 @@ namespace Briderix.Telnet
 				else
 				{
 					byte[] temp = new byte[4];
-					temp[0] = temp[2] = 0;
-					temp[1] = Convert.ToByte(value.Width);
-					temp[3] = Convert.ToByte(value.Height);
+					temp[0] = (byte)(value.Width / 0x100);
+					temp[1] = (byte)(value.Width % 0x100);
+					temp[2] = (byte)(value.Height / 0x100);
+					temp[3] = (byte)(value.Height % 0x100);
 
 					if (opt == null) stream.ClientOptions.Add(new Option(OptionCode.WindowSize,temp));
 					else opt.SubOption = temp;
@@ -375,6 +376,8 @@ namespace Briderix.Telnet
 				Write(password + defaultEOL);
 			
 				data = Read(commandPrompt);
+				if (data.Delimiter == null) throw new SocketException(10060);
+
 				stream.Write(data.Buffer,0,data.Count);
 				return new Data(stream.GetBuffer(),0,(int)stream.Length,Encoding);
 			}

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Licensing;
 using Xunit;
@@ -31,7 +32,7 @@ namespace Briderix.Telnet.Tests
 			using (Peer peer = new Peer(client =>
 			{
 				Stream stream = client.GetStream();
-				Peer.Send(stream, "Welcome\r\n");
+				Peer.Send(stream, 255, 253, 39, "Welcome\r\n");
 				typed = Peer.Latin1.GetString(Peer.ReadUntil(stream, "x"));
 			}))
 			{
@@ -39,13 +40,17 @@ namespace Briderix.Telnet.Tests
 				form.Controls.Add(box);
 				form.Show();
 				bool ended = false;
+				int uiThread = Thread.CurrentThread.ManagedThreadId;
+				int commandThread = 0;
 				Telnet telnet = new Telnet();
 				telnet.Pty = box;
+				telnet.CommandReceived += (sender, e) => commandThread = Thread.CurrentThread.ManagedThreadId;
 				telnet.Data += (sender, e) => ended |= e.Data.Count == 0;
 				telnet.ServerPort = peer.Port;
 				telnet.Connect("127.0.0.1");
 
 				Peer.Pump(() => box.Text.Contains("Welcome\r\n"));
+				Assert.Equal(uiThread, commandThread);
 				box.Press('x');
 				peer.Join();
 				Peer.Pump(() => ended);

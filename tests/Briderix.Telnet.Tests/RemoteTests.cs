@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text;
 using Briderix.Common;
 using Licensing;
 using Xunit;
@@ -21,13 +22,15 @@ namespace Briderix.Telnet.Tests
 			byte[] request = Exchange(port =>
 			{
 				Rexec rexec = new Rexec();
+				rexec.Encoding = Encoding.UTF8;
 				rexec.ServerPort = port;
 				rexec.Connect("127.0.0.1");
-				rexec.Execute("user", "pass", "ls");
+				rexec.Execute("jürgen", "pass", "ls");
 				return rexec;
 			}, out clientPort);
 
-			Assert.Equal(Peer.Bytes(0, "user", 0, "pass", 0, "ls", 0), request);
+			// A field is sent as its encoded bytes, however many there are.
+			Assert.Equal(Peer.Bytes(0, Encoding.UTF8.GetBytes("jürgen"), 0, "pass", 0, "ls", 0), request);
 		}
 
 		[Fact]

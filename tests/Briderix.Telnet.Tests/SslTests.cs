@@ -17,6 +17,12 @@ namespace Briderix.Telnet.Tests
 	{
 		private static readonly string Folder = Path.GetDirectoryName(typeof(SslTests).Assembly.Location);
 		private static readonly X509Certificate2 Certificate = new X509Certificate2(Path.Combine(Folder, "localhost.pfx"), "localhost");
+		private static readonly X509Certificate2 Wildcard = new X509Certificate2(Path.Combine(Folder, "wildcard.pfx"), "wildcard");
+
+		/// <summary>
+		/// The peers' certificates are self-signed: their chain is all that may fail.
+		/// </summary>
+		private static readonly RemoteCertificateValidationCallback SelfSigned = (sender, certificate, chain, errors) => errors == SslPolicyErrors.RemoteCertificateChainErrors;
 
 		public SslTests()
 		{
@@ -45,7 +51,7 @@ namespace Briderix.Telnet.Tests
 				Rexec rexec = new Rexec();
 				rexec.ServerPort = peer.Port;
 				rexec.Connect("127.0.0.1");
-				rexec.AuthenticateAsClient("localhost");
+				rexec.AuthenticateAsClient("LocalHost", null, SslProtocols.Tls, false, SelfSigned, null);
 
 				Assert.Equal(ConnectionState.ConnectedAndSecure, rexec.State);
 				SslInfo info = rexec.GetSslInfo();
@@ -82,7 +88,7 @@ namespace Briderix.Telnet.Tests
 				rexec.ServerPort = peer.Port;
 				rexec.SocketOption.ReceiveTimeout = 5000;
 				rexec.Connect("127.0.0.1");
-				rexec.AuthenticateAsClient("localhost");
+				rexec.AuthenticateAsClient("localhost", null, SslProtocols.Tls, false, SelfSigned, null);
 
 				Assert.Equal("banner\n", rexec.Read("\n").ToString());
 				rexec.Close();
@@ -106,7 +112,7 @@ namespace Briderix.Telnet.Tests
 				rexec.ServerPort = peer.Port;
 				rexec.SocketOption.ReceiveTimeout = 5000;
 				rexec.Connect("127.0.0.1");
-				rexec.AuthenticateAsClient("localhost");
+				rexec.AuthenticateAsClient("localhost", null, SslProtocols.Tls, false, SelfSigned, null);
 
 				rexec.Write(sent);
 				Assert.Equal(sent, Peer.ReadCount(rexec.GetStream(), sent.Length));
@@ -162,7 +168,7 @@ namespace Briderix.Telnet.Tests
 				Rexec rexec = new Rexec();
 				rexec.ServerPort = peer.Port;
 				rexec.Connect("127.0.0.1");
-				rexec.AuthenticateAsClient("localhost", null, SslProtocols.Tls, false, null, (sender, host, local, remote, issuers) => Certificate);
+				rexec.AuthenticateAsClient("localhost", null, SslProtocols.Tls, false, SelfSigned, (sender, host, local, remote, issuers) => Certificate);
 
 				rexec.Write("hi\n");
 				peer.Join();
@@ -191,7 +197,28 @@ namespace Briderix.Telnet.Tests
 					handed = errors;
 					return false;
 				}, null));
-				Assert.Equal(SslPolicyErrors.RemoteCertificateNameMismatch, handed);
+				Assert.Equal(SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors, handed);
+				rexec.Close();
+				peer.Join();
+			}
+		}
+
+		[Fact]
+		public void WildcardCertificateNamesTheHostsBelowIt()
+		{
+			using (Peer peer = new Peer(client =>
+			{
+				SslStream ssl = new SslStream(client.GetStream(), true);
+				ssl.AuthenticateAsServer(Wildcard, false, SystemProtocols.Tls, false);
+				Peer.ReadToEnd(client.GetStream());
+			}))
+			{
+				Rexec rexec = new Rexec();
+				rexec.ServerPort = peer.Port;
+				rexec.Connect("127.0.0.1");
+				rexec.AuthenticateAsClient("www.example.org", null, SslProtocols.Tls, false, SelfSigned, null);
+
+				Assert.Equal(ConnectionState.ConnectedAndSecure, rexec.State);
 				rexec.Close();
 				peer.Join();
 			}

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -59,6 +60,48 @@ namespace Briderix.Telnet.Tests
 				rexec.Close();
 				peer.Join();
 			}
+		}
+
+		[Fact]
+		public void EachComponentBindsItsOwnLocalEndPointAgain()
+		{
+			TcpListener low = new TcpListener(IPAddress.Loopback, 0), high = new TcpListener(IPAddress.Loopback, 0);
+			low.Start();
+			high.Start();
+			int[] ports = { ((IPEndPoint)low.LocalEndpoint).Port, ((IPEndPoint)high.LocalEndpoint).Port };
+			low.Stop();
+			high.Stop();
+			Array.Sort(ports);
+			Rexec first = Bound(ports[0]);
+			Rexec second = Bound(ports[1]);
+
+			Assert.Equal(ports[0], ConnectFrom(first));
+			Assert.Equal(ports[0], ConnectFrom(first));
+			Assert.Equal(ports[1], ConnectFrom(second));
+		}
+
+		private static Rexec Bound(int port)
+		{
+			Rexec rexec = new Rexec();
+			rexec.SocketOption.ExclusiveAddressUse = false;
+			rexec.SocketOption.LocalEndPoint = new IPEndPoint(IPAddress.Loopback, port);
+			return rexec;
+		}
+
+		/// <summary>
+		/// Connects to a peer that ends at once; returns the port that the connection came from.
+		/// </summary>
+		private static int ConnectFrom(Rexec rexec)
+		{
+			int port = 0;
+			using (Peer peer = new Peer(client => port = ((IPEndPoint)client.Client.RemoteEndPoint).Port))
+			{
+				rexec.ServerPort = peer.Port;
+				rexec.Connect("127.0.0.1");
+				peer.Join();
+				rexec.Close();
+			}
+			return port;
 		}
 	}
 }

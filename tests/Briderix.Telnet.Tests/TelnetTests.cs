@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Briderix.Common;
 using Licensing;
 using Xunit;
@@ -85,6 +86,28 @@ namespace Briderix.Telnet.Tests
 		}
 
 		[Fact]
+		public void ReadEndsWhenThePeerClosesInsideACommand()
+		{
+			using (Peer peer = new Peer(client =>
+			{
+				Stream stream = client.GetStream();
+				Peer.ReadCount(stream, InitialRequests.Length);
+				Peer.Send(stream, "a", 255, 250, 24);
+			}))
+			{
+				Telnet telnet = new Telnet();
+				telnet.ServerPort = peer.Port;
+				telnet.Connect("127.0.0.1");
+
+				Task<Data> read = Task.Run(() => telnet.Read("\n"));
+				Assert.True(read.Wait(5000), "Read did not end.");
+				Assert.Equal("a", read.Result.ToString());
+				Assert.Equal(ConnectionState.Closed, telnet.State);
+				peer.Join();
+			}
+		}
+
+		[Fact]
 		public void LoginWhosePromptNeverComesThrows()
 		{
 			using (Peer peer = new Peer(client => Peer.ReadToEnd(client.GetStream())))
@@ -107,6 +130,8 @@ namespace Briderix.Telnet.Tests
 			Assert.Throws<InvalidOperationException>(() => option.State = OptionState.On);
 			option.State = OptionState.RequestOff;
 			Assert.Equal(OptionState.RequestOff, option.State);
+			// A state given when the option is made stands as it is.
+			Assert.Equal(OptionState.On, new Option(OptionCode.Echo, OptionState.On).State);
 		}
 
 		[Fact]

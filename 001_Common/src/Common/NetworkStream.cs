@@ -18,6 +18,7 @@ namespace Briderix.Common
 
     public override void Close()
     {
+      base.Close();
     }
   }
 }

@@ -145,6 +145,7 @@ namespace Briderix.Common
     /// </summary>   
     public void AuthenticateAsClient(string targetHost)
     {
+      throw new NotSupportedException();
     }
 
     /// <summary>
@@ -152,6 +153,7 @@ namespace Briderix.Common
     /// </summary>   
     public void AuthenticateAsClient(string targetHost, X509CertificateCollection clientCertificates, SslProtocols enabledSslProtocols, bool checkCertificateRevocation, RemoteCertificateValidationCallback userCertificateValidationCallback, LocalCertificateSelectionCallback userCertificateSelectionCallback)
     {
+      throw new NotSupportedException();
     }
 
     /// <summary>
@@ -159,6 +161,7 @@ namespace Briderix.Common
     /// </summary>   
     public void AuthenticateAsServer(X509Certificate serverCertificate)
     {
+      throw new NotSupportedException();
     }
 
     /// <summary>
@@ -166,6 +169,7 @@ namespace Briderix.Common
     /// </summary>   
     public void AuthenticateAsServer(X509Certificate serverCertificate, bool clientCertificateRequired, SslProtocols enabledSslProtocols, bool checkCertificateRevocation, RemoteCertificateValidationCallback userCertificateValidationCallback)
     {
+      throw new NotSupportedException();
     }
 
     /// <summary>

@@ -53,16 +53,13 @@ namespace Briderix.Telnet
 		public void Execute(string username, string password, string command)
 		{
 			int index = 0;
-			byte[] buffer = new byte[4 + username.Length + password.Length + command.Length];
+			byte[] buffer = new byte[4 + this.Encoding.GetByteCount(username) + this.Encoding.GetByteCount(password) + this.Encoding.GetByteCount(command)];
 			buffer[index++] = 0;
-			System.Array.Copy(this.Encoding.GetBytes(username), 0, buffer, index, username.Length);
-			index += username.Length;
+			index += this.Encoding.GetBytes(username, 0, username.Length, buffer, index);
 			buffer[index++] = 0;
-			System.Array.Copy(this.Encoding.GetBytes(password), 0, buffer, index, password.Length);
-			index += password.Length;
+			index += this.Encoding.GetBytes(password, 0, password.Length, buffer, index);
 			buffer[index++] = 0;
-			System.Array.Copy(this.Encoding.GetBytes(command), 0, buffer, index, command.Length);
-			index += command.Length;
+			index += this.Encoding.GetBytes(command, 0, command.Length, buffer, index);
 			buffer[index++] = 0;
 			this.Write(buffer);
 			int length = this.GetStream().Read(buffer, 0, 1);

@@ -58,7 +58,14 @@ public class Telnet : Briderix.Common.PtyBase
 
         internal void HandleCommand(CommandEventArgs e)
         {
-            _OnCommandReceived(e);
+            if (SynchronizingObject != null && SynchronizingObject.InvokeRequired)
+            {
+                SynchronizingObject.Invoke(new System.Threading.WaitCallback(_OnCommandReceived), new object[] { e });
+            }
+            else
+            {
+                _OnCommandReceived(e);
+            }
         }
 
 
@@ -238,7 +245,7 @@ public class Telnet : Briderix.Common.PtyBase
                 }
                 else
                 {
-                    return new System.Drawing.Size(option.SubOption[1], option.SubOption[3]);
+                    return new System.Drawing.Size(option.SubOption[0] * 256 + option.SubOption[1], option.SubOption[2] * 256 + option.SubOption[3]);
                 }
             }
             set
@@ -250,9 +257,10 @@ public class Telnet : Briderix.Common.PtyBase
                     return;
                 }
                 byte[] subOption = new byte[4];
-                subOption[0] = subOption[2] = (byte)0;
-                subOption[1] = System.Convert.ToByte(value.Width);
-                subOption[3] = System.Convert.ToByte(value.Height);
+                subOption[0] = (byte)(value.Width / 256);
+                subOption[1] = (byte)(value.Width % 256);
+                subOption[2] = (byte)(value.Height / 256);
+                subOption[3] = (byte)(value.Height % 256);
                 if (option == null)
                 {
                     telnetStream.ClientOptions.Add(new Option(OptionCode.WindowSize, subOption));
@@ -293,6 +301,7 @@ public class Telnet : Briderix.Common.PtyBase
 
                 //Wait for Command Prompt
                 data = Read(commandPrompt);
+                if (data.Delimiter == null) { throw new System.Net.Sockets.SocketException(10060); }
                 m.Write(data.Buffer, 0, data.Count);
                 return new Data(m.GetBuffer(), 0, (int)m.Length, Encoding);
             }

@@ -48,16 +48,13 @@ namespace Briderix.Telnet
         public void Login(string username, string clientUsername)
         {
             int offset = 0;
-            byte[] rshInit = new byte[4 +clientUsername.Length + username.Length + terminalTypeSpeed.Length];
+            byte[] rshInit = new byte[4 +Encoding.GetByteCount(clientUsername) + Encoding.GetByteCount(username) + Encoding.GetByteCount(terminalTypeSpeed)];
             rshInit[offset++] = 0;
-            System.Array.Copy(Encoding.GetBytes(clientUsername), 0, rshInit, offset, clientUsername.Length);
-            offset += clientUsername.Length;
+            offset += Encoding.GetBytes(clientUsername, 0, clientUsername.Length, rshInit, offset);
             rshInit[offset++] = 0;
-            System.Array.Copy(Encoding.GetBytes(username), 0, rshInit, offset, username.Length);
-            offset += username.Length;
+            offset += Encoding.GetBytes(username, 0, username.Length, rshInit, offset);
             rshInit[offset++] = 0;
-            System.Array.Copy(Encoding.GetBytes(terminalTypeSpeed), 0, rshInit, offset, terminalTypeSpeed.Length);
-            offset += terminalTypeSpeed.Length;
+            offset += Encoding.GetBytes(terminalTypeSpeed, 0, terminalTypeSpeed.Length, rshInit, offset);
             rshInit[offset++] = 0;
 
             Write(rshInit, 0, rshInit.Length);

@@ -43,16 +43,13 @@ namespace Briderix.Telnet
         {
             int offset = 0;
             byte[] rshInit = new byte[4 +
-            clientUsername.Length + username.Length + command.Length];
+            Encoding.GetByteCount(clientUsername) + Encoding.GetByteCount(username) + Encoding.GetByteCount(command)];
             rshInit[offset++] = 0;
-            System.Array.Copy(Encoding.GetBytes(clientUsername), 0, rshInit, offset, clientUsername.Length);
-            offset += clientUsername.Length;
+            offset += Encoding.GetBytes(clientUsername, 0, clientUsername.Length, rshInit, offset);
             rshInit[offset++] = 0;
-            System.Array.Copy(Encoding.GetBytes(username), 0, rshInit, offset, username.Length);
-            offset += username.Length;
+            offset += Encoding.GetBytes(username, 0, username.Length, rshInit, offset);
             rshInit[offset++] = 0;
-            System.Array.Copy(Encoding.GetBytes(command), 0, rshInit, offset, command.Length);
-            offset += command.Length;
+            offset += Encoding.GetBytes(command, 0, command.Length, rshInit, offset);
             rshInit[offset++] = 0;
 
             Write(rshInit);

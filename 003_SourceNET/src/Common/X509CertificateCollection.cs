@@ -92,7 +92,12 @@ namespace Briderix.Common
 		/// <returns>Returns true if the chain is built, false if it could not be built.</returns>
 		public bool Build( X509Certificate certificate )
 		{
-			return true;
+			System.Security.Cryptography.X509Certificates.X509Chain chain = new System.Security.Cryptography.X509Certificates.X509Chain();
+			chain.ChainPolicy.RevocationMode = ChainPolicy.RevocationMode;
+			chain.ChainPolicy.RevocationFlag = ChainPolicy.RevocationFlag;
+			bool built = chain.Build( new X509Certificate2( certificate ) );
+			ChainStatus = chain.ChainStatus;
+			return built;
 		}
 	}
 }

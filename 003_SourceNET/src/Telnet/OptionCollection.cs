@@ -25,7 +25,7 @@ namespace Briderix.Telnet
 		public Option(OptionCode code, OptionState state)
 		{
 			_code = code;
-			this.State = this.state = state;
+			_originalState = this.state = state;
 		}
 		
 		public Option(OptionCode code, byte[] subOption)

@@ -76,8 +76,9 @@ namespace Briderix.Telnet.Internal
 
 			while (_outCount == 0)
 			{
-				_inCount += base.Read(_inBuffer, _inCount, _inBuffer.Length - _inCount);
-				if (_inCount == 0)
+				int read = base.Read(_inBuffer, _inCount, _inBuffer.Length - _inCount);
+				_inCount += read;
+				if (read == 0)
 				{
 					return 0;
 				}
@@ -135,7 +136,7 @@ namespace Briderix.Telnet.Internal
 							}
 							else
 							{
-								if (_inBuffer[j] == 240)
+								if (_inBuffer[j] == 240 && _inBuffer[j-1] == 0xff)
 								{
 									OptionProcessor(_inBuffer, num + 1, (j - num) + 1);
 									num = -1;
@@ -196,6 +197,8 @@ namespace Briderix.Telnet.Internal
 		{
 			_outCount = 0;
 			_inBuffer = new byte[1024];
+			_inCount = 0;
+			_prevCR = false;
 			
 			_connectionReset = false;
 			

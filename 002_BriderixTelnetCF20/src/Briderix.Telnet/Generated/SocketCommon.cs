@@ -17,7 +17,7 @@ namespace Briderix.Common
       public readonly int Count;
       public readonly Encoding Encoding;
       public readonly string Delimiter;
-      public Data() { }
+      public Data() : this( new byte[0], 0, 0 ) { }
       public Data( byte[] buffer, int offset, int count )
          : this( buffer, offset, count, Encoding.Default )
       { }

@@ -37,7 +37,7 @@ namespace Briderix.Common
       /// The local port in use for the current connection. This will generally be LocalEndPoint.Port, but in circumstances where
       /// LocalPortRange is set and LocalEndPoint.Port is already in use, this will show the port within the LocalPortRange that was used.
       /// </summary>
-      static int CurrentLocalPort;
+      int CurrentLocalPort;
 
       internal void BindLocalEndPoint() {
          ReceiveBufferSize = _ReceiveBufferSize;
@@ -63,12 +63,12 @@ namespace Briderix.Common
                return;
             }
 
-            for (int i = LocalEndPoint.Port; i < CurrentLocalPort; i++) {
+            for (int i = LocalEndPoint.Port; i <= CurrentLocalPort; i++) {
                try {
                   Owner.Socket.Bind( new IPEndPoint( LocalEndPoint.Address, i ) );
                   CurrentLocalPort = i;
                } catch (Exception ex) {
-                  if ( i == ( CurrentLocalPort - 1 ) )
+                  if ( i == CurrentLocalPort )
                      throw ex;
                   continue;
                }

@@ -11,7 +11,12 @@ namespace Briderix.Common
 
         public bool Build(X509Certificate certificate)
         {
-            return true;
+            System.Security.Cryptography.X509Certificates.X509Chain chain = new System.Security.Cryptography.X509Certificates.X509Chain();
+            chain.ChainPolicy.RevocationMode = (System.Security.Cryptography.X509Certificates.X509RevocationMode)ChainPolicy.RevocationMode;
+            chain.ChainPolicy.RevocationFlag = (System.Security.Cryptography.X509Certificates.X509RevocationFlag)ChainPolicy.RevocationFlag;
+            bool built = chain.Build(new X509Certificate2(certificate));
+            ChainStatus = chain.ChainStatus;
+            return built;
         }
 
         [DllImport("kernel32.dll", SetLastError = true)]

@@ -403,7 +403,9 @@ namespace Briderix.Common
 				this.InitializeSocket(this.Proxy.AddressFamily);
 				this.socket.Connect(ResolveEndPoint(this.Proxy.HostNameOrAddress, this.Proxy.Port, this.Proxy.AddressFamily));
 				this.ConnectSocks5(hostNameOrAddress, null);
-				this.CreateStream(ResolveEndPoint(hostNameOrAddress, this.port, this.SocketOption.LocalEndPoint == null ? AddressFamily.InterNetwork : this.SocketOption.LocalEndPoint.AddressFamily));
+				// the proxy resolves a host name: only an address is known here
+				IPAddress address;
+				this.CreateStream(IPAddress.TryParse(hostNameOrAddress, out address) ? new IPEndPoint(address, this.port) : null);
             }
             else
 			{
@@ -690,7 +692,10 @@ namespace Briderix.Common
 			//complete HTTP response terminated with \r\n\r\n
 			while (!response.EndsWith("\r\n\r\n"))
 			{
-				socket.Receive(buffer);
+				if (socket.Receive(buffer) == 0)
+				{
+					throw new System.IO.IOException("A 200 response was not received from the proxy:\r\n" + response);
+				}
 				response = response + Encoding.GetString(buffer, 0, buffer.Length);
 			}
 			//check for the code number returned from the proxy

@@ -89,8 +89,9 @@ namespace TelnetProtocol
 
 			while (this._BufferSize == 0)
 			{				
-				this._SocketBufferSize += base.Read(this._SocketBuffer,this._SocketBufferSize,this._SocketBuffer.Length-this._SocketBufferSize);
-				if (this._SocketBufferSize == 0)
+				int bytesRead = base.Read(this._SocketBuffer,this._SocketBufferSize,this._SocketBuffer.Length-this._SocketBufferSize);
+				this._SocketBufferSize += bytesRead;
+				if (bytesRead == 0)
 				{
 					return 0;
 				}				
@@ -145,7 +146,7 @@ namespace TelnetProtocol
 							this.IACSequenceComplete(this._SocketBuffer,iacLocation+1,2);
 							iacLocation = -1;
 						}
-						else if (this._SocketBuffer[x] == (byte) 240)
+						else if (this._SocketBuffer[x] == (byte) 240 && this._SocketBuffer[x-1] == (byte) 255)
 						{
 							IACSequenceComplete(this._SocketBuffer,iacLocation+1,(x-iacLocation)+1);
 							iacLocation = -1;
@@ -203,6 +204,8 @@ namespace TelnetProtocol
 		{
 			this._BufferSize = 0;
 			this._SocketBuffer = new byte[1024];
+			this._SocketBufferSize = 0;
+			this._prevCR = false;
 			this._BasicNegotiationSent = false;
 
 			foreach (Option option in this.ClientOptions)

@@ -30,7 +30,7 @@ namespace Briderix.Telnet
 		public Option(OptionCode code, OptionState state)
 		{
 			this._Code = code;
-			this.State = this.currentState = state;
+			this._OriginalState = this.currentState = state;
 		}
 
 		public Option(OptionCode code, byte[] subOption)

@@ -352,7 +352,10 @@ namespace Licensing
 
 			if(IsClient)
 			{
-			   hostNameMatch=Array.IndexOf(subject.Split(new string[]{", "},StringSplitOptions.None),"CN="+_destinationHost)>=0;
+			   string host=_destinationHost.ToLowerInvariant();
+			   hostNameMatch=false;
+			   foreach(string name in subject.ToLowerInvariant().Split(new string[]{", "},StringSplitOptions.None))
+			      hostNameMatch|=name=="cn="+host||(name.StartsWith("cn=*.")&&host.IndexOf('.')>0&&host.Substring(host.IndexOf('.'))==name.Substring(4));
 			}
 
 			X509Chain chain=new X509Chain();

@@ -12,6 +12,7 @@ namespace Briderix.Common
 		public	readonly	String	Delimiter;
 
 		public Data()
+			:this(new byte[0], 0, 0)
 		{
 		}
 

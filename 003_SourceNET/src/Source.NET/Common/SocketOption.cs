@@ -13,7 +13,7 @@ namespace Briderix.Common
 		private	int				_SendTimeout;
 		private	int				_SendBufferSize = 8192;
 		public		IPEndPoint		LocalEndPoint;
-		static	int				random = 0;
+		private	int				random = 0;
 		private		int			_LocalPortRange = 0;
 		#endregion
 
@@ -61,7 +61,7 @@ namespace Briderix.Common
 					return;
 				}
 
-				for(int i = this.LocalEndPoint.Port; i < random; i ++)
+				for(int i = this.LocalEndPoint.Port; i <= random; i ++)
 				{
 					try
 					{
@@ -70,7 +70,7 @@ namespace Briderix.Common
 					}
 					catch(Exception e)
 					{
-						if(i == random - 1)
+						if(i == random)
 						{
 							throw e;
 						}

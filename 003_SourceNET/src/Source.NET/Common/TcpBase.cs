@@ -474,10 +474,9 @@ namespace Briderix.Common
 				// Connect to the TCP/IP remote host through the Socks5 proxy server using the host name.
 				this.SyncRequestReplyV5(hostNameOrAddress, null);
 
-				// Resolve the TCP/IP remote host and create the stream over the proxy connection.
-				this.CreateServerStream(this.ResolveEndPoint(	hostNameOrAddress,
-													this.port,
-													this.SocketOption.LocalEndPoint == null ? AddressFamily.InterNetwork : this.SocketOption.LocalEndPoint.AddressFamily));
+				// Create the stream over the proxy connection: the proxy resolved a host name, only an address is known here.
+				IPAddress address;
+				this.CreateServerStream(IPAddress.TryParse(hostNameOrAddress, out address) ? new IPEndPoint(address, this.port) : null);
 			}
 			else
 			{
@@ -746,29 +745,26 @@ namespace Briderix.Common
 			byte[] reply = new byte[8];		
 			this.socket.Receive(reply);
 
-			switch(readBuffer[1])
+			switch(reply[1])
 			{
 				case (byte)91:
 					//sock4 request rejected or failed.
-					while(this.socket.Connected)
+					while(this.socket.Connected && this.socket.Receive(readBuffer) > 0)
 					{
-						this.socket.Receive(readBuffer);
 					}
 					throw new IOException("Socks4 request rejected or failed.");
 
 				case (byte)92:
 					//sock4 request failed because client is not running identd (or not reachable from the server)
-					while(this.socket.Connected)
+					while(this.socket.Connected && this.socket.Receive(readBuffer) > 0)
 					{
-						this.socket.Receive(readBuffer);
 					}
 					throw new IOException("Socks4 request failed because client is not running identd (or not reachable from the server)");
 
 				case (byte)93:
 					//sock4 request failed because client's identd could not confirm the user ID string in the request
-					while(this.socket.Connected)
+					while(this.socket.Connected && this.socket.Receive(readBuffer) > 0)
 					{
-						this.socket.Receive(readBuffer);
 					}
 					throw new IOException("Socks4 request failed because client's identd could not confirm the user ID string in the request");
 
@@ -815,7 +811,10 @@ namespace Briderix.Common
 			while(!strReply.EndsWith("\r\n\r\n"))
 			{
 				//Receive the Http reply for the tunneling connection request to the http proxy.
-				this.socket.Receive(buffer);
+				if(this.socket.Receive(buffer) == 0)
+				{
+					throw new IOException("A 200 response was not received from the proxy:\r\n"+strReply);
+				}
 				strReply += this.Encoding.GetString(buffer, 0, buffer.Length);
 			}
 
@@ -871,7 +870,7 @@ namespace Briderix.Common
 
 				//Send username and password for authentication
 				int index	= 0;
-				readBuffer[index++] = 5;
+				readBuffer[index++] = 1;
 
 				byte[] usernameBytes = this.Encoding.GetBytes(this.Proxy.Username);
 				readBuffer[index++] = (byte)usernameBytes.Length;

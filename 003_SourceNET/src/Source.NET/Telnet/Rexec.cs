@@ -44,25 +44,25 @@ namespace Briderix.Telnet
 		public void Execute(string username, string password, string command)
 		{
 			int index = 0;
-			byte[] request = new byte[4 + username.Length + password.Length + command.Length];
+			byte[] request = new byte[4 + this.Encoding.GetByteCount(username) + this.Encoding.GetByteCount(password) + this.Encoding.GetByteCount(command)];
 
 			//send leading zero byte
 			request[index++] = 0;
 
 			//send username
-			Array.Copy(this.Encoding.GetBytes(username), 0, request, index, username.Length); index += username.Length;
+			index += this.Encoding.GetBytes(username, 0, username.Length, request, index);
 			
 			//send null
 			request[index++] = 0;
 			
 			//send password
-			Array.Copy(this.Encoding.GetBytes(password), 0, request, index, password.Length); index += password.Length;
+			index += this.Encoding.GetBytes(password, 0, password.Length, request, index);
 			
 			//send null
 			request[index++] = 0;
 
 			//send command
-			Array.Copy(this.Encoding.GetBytes(command), 0, request, index, command.Length); index += command.Length;
+			index += this.Encoding.GetBytes(command, 0, command.Length, request, index);
 			
 			//send null
 			request[index++] = 0;
