@@ -25,15 +25,16 @@ namespace Licensing
 		bool AuthenticationSuccess;
 		string _destinationHost;
 		bool clientCertRequired;
-		SecHandle ClientCredential=new SecHandle();
+		SecHandle Credential=new SecHandle();
 		SecHandle ContextHandle=new SecHandle();
-		bool ClientCredentialHasHandle;
+		bool OwnsCredential;
 		SecBufferDesc inSecBuffers=new SecBufferDesc(4);
 		SecBufferDesc outSecBuffers=new SecBufferDesc(3);
 		RemoteCertificateValidationCallback _CertificateValidationCallback;
 		LocalCertificateSelectionCallback _CertificateSelectionCallback;
 		byte[] writeBuffer;
-		bool checkCertRevocationStatus; IntPtr headerPtr=IntPtr.Zero;
+		bool checkCertRevocationStatus;
+		IntPtr headerPtr=IntPtr.Zero;
 		IntPtr messagePtr=IntPtr.Zero;
 		IntPtr trailerPtr=IntPtr.Zero;
 		MemoryStream holdBuffer;
@@ -144,7 +145,7 @@ namespace Licensing
 					ProcessHandshake(message,freshLength,clientCertificates);
 				}
 
-				PostHandshakeCleanup();
+				AllocateRecordBuffers();
 			}
 			catch(Exception e)
 			{
@@ -173,7 +174,7 @@ namespace Licensing
 					ProcessHandshake(message,freshLength,null);
 				}
 
-				PostHandshakeCleanup();
+				AllocateRecordBuffers();
 			}
 			catch(Exception e)
 			{
@@ -182,7 +183,7 @@ namespace Licensing
 			}
 		}
 
-		void PostHandshakeCleanup()
+		void AllocateRecordBuffers()
 		{
 			QueryContextStreamSizes(ref StreamSizes);
 			headerPtr=Marshal.AllocHGlobal(StreamSizes.cbHeader);
@@ -215,28 +216,26 @@ namespace Licensing
 		{
 			FreeCredentials();
 
-			ClientCredentialHasHandle=true;
+			OwnsCredential=true;
 
 			string PACKAGE_NAME="Microsoft Unified Security Protocol Provider";
 
-			CryptoAPIConstants status=(CryptoAPIConstants)AcquireCredentialsHandle(null,PACKAGE_NAME,credentialUse,IntPtr.Zero,ref authdata,0,IntPtr.Zero,ref ClientCredential,IntPtr.Zero);
-
-			return status;
+			return (CryptoAPIConstants)AcquireCredentialsHandle(null,PACKAGE_NAME,credentialUse,IntPtr.Zero,ref authdata,0,IntPtr.Zero,ref Credential,IntPtr.Zero);
 		}
 
 		CryptoAPIConstants FreeCredentials()
 		{
-			if(ClientCredentialHasHandle)
+			if(OwnsCredential)
 			{
-				if(ClientCredential.dwLower!=IntPtr.Zero || ClientCredential.dwUpper!=IntPtr.Zero)
+				if(Credential.dwLower!=IntPtr.Zero || Credential.dwUpper!=IntPtr.Zero)
 				{
 					try
 					{
-						return (CryptoAPIConstants)FreeCredentialsHandle(ref ClientCredential);
+						return (CryptoAPIConstants)FreeCredentialsHandle(ref Credential);
 					}
 					finally
 					{
-						ClientCredential=new SecHandle();
+						Credential=new SecHandle();
 					}
 				}
 			}
@@ -263,40 +262,32 @@ namespace Licensing
 				return CryptoAPIConstants.SEC_OK;
 		}
 
-		CryptoAPIConstants InitializeSecurityContext(string serverName,InitializeConstants serverRequiredAttributes,ref SecBufferDesc outSecBuffer)
+		CryptoAPIConstants InitializeSecurityContext(string serverName,InitializeConstants contextRequirements,ref SecBufferDesc outSecBuffer)
 		{
 			uint outFlags=0;
 
-			CryptoAPIConstants status=(CryptoAPIConstants)InitializeSecurityContext(ref ClientCredential,IntPtr.Zero,serverName,serverRequiredAttributes,0,0,IntPtr.Zero,0,out ContextHandle,ref outSecBuffer,ref outFlags,IntPtr.Zero);
-
-			return status;
+			return (CryptoAPIConstants)InitializeSecurityContext(ref Credential,IntPtr.Zero,serverName,contextRequirements,0,0,IntPtr.Zero,0,out ContextHandle,ref outSecBuffer,ref outFlags,IntPtr.Zero);
 		}
 
-		CryptoAPIConstants InitializeSecurityContext(InitializeConstants serverRequiredAttributes,ref SecBufferDesc inSecBuffer,ref SecBufferDesc outSecBuffer)
+		CryptoAPIConstants InitializeSecurityContext(InitializeConstants contextRequirements,ref SecBufferDesc inSecBuffer,ref SecBufferDesc outSecBuffer)
 		{
 			uint outFlags=0;
 
-			CryptoAPIConstants status=(CryptoAPIConstants)InitializeSecurityContext(ref ClientCredential,ref ContextHandle,null,serverRequiredAttributes,0,0,ref inSecBuffer,0,out ContextHandle,ref outSecBuffer,ref outFlags,IntPtr.Zero);
-
-			return status;
+			return (CryptoAPIConstants)InitializeSecurityContext(ref Credential,ref ContextHandle,null,contextRequirements,0,0,ref inSecBuffer,0,out ContextHandle,ref outSecBuffer,ref outFlags,IntPtr.Zero);
 		}
 
-		CryptoAPIConstants AcceptSecurityContext(ref SecBufferDesc freshBufferObject,InitializeConstants serverRequiredAttributes,ref SecBufferDesc returnBuffer)
+		CryptoAPIConstants AcceptSecurityContext(ref SecBufferDesc inSecBuffer,InitializeConstants contextRequirements,ref SecBufferDesc outSecBuffer)
 		{
-			uint returnFlags=0;
+			uint outFlags=0;
 
-			CryptoAPIConstants status=(CryptoAPIConstants)AcceptSecurityContext(ref ClientCredential,IntPtr.Zero,ref freshBufferObject,serverRequiredAttributes,0,out ContextHandle,ref returnBuffer,ref returnFlags,IntPtr.Zero);
-
-			return status;
+			return (CryptoAPIConstants)AcceptSecurityContext(ref Credential,IntPtr.Zero,ref inSecBuffer,contextRequirements,0,out ContextHandle,ref outSecBuffer,ref outFlags,IntPtr.Zero);
 		}
 
-		CryptoAPIConstants AcceptSecurityContext(ref SecHandle clientSecurityContext,ref SecBufferDesc freshBufferObject,InitializeConstants serverRequiredAttributes,ref SecBufferDesc returnBuffer)
+		CryptoAPIConstants AcceptSecurityContext(ref SecHandle clientSecurityContext,ref SecBufferDesc inSecBuffer,InitializeConstants contextRequirements,ref SecBufferDesc outSecBuffer)
 		{
-			uint returnFlags=0;
+			uint outFlags=0;
 
-			CryptoAPIConstants status=(CryptoAPIConstants)AcceptSecurityContext(ref ClientCredential,ref clientSecurityContext,ref freshBufferObject,serverRequiredAttributes,0,out ContextHandle,ref returnBuffer,ref returnFlags,IntPtr.Zero);
-
-			return status;
+			return (CryptoAPIConstants)AcceptSecurityContext(ref Credential,ref clientSecurityContext,ref inSecBuffer,contextRequirements,0,out ContextHandle,ref outSecBuffer,ref outFlags,IntPtr.Zero);
 		}
 
 		CryptoAPIConstants EncryptMessage(ref SecBufferDesc message)
@@ -306,7 +297,7 @@ namespace Licensing
 
 		CryptoAPIConstants QueryContextStreamSizes(ref SecPkgContext_StreamSizes streamSizes)
 		{
-			return (CryptoAPIConstants)QueryContextAttributes(ref ContextHandle,InitializeConstants.ISC_REQ_REPLAY_DETECT,ref streamSizes);
+			return (CryptoAPIConstants)QueryContextAttributes(ref ContextHandle,InitializeConstants.SECPKG_ATTR_STREAM_SIZES,ref streamSizes);
 		}
 
 		CryptoAPIConstants QueryContextAttribute(ref SecPkgContext_IssuerListInfoEx issuerListContext)
@@ -337,16 +328,16 @@ namespace Licensing
 			{
 				FreeCredentials();
 
-				ClientCredential=value;
-				ClientCredentialHasHandle=false;
+				Credential=value;
+				OwnsCredential=false;
 			}
 		}
 
 		void ReceivedRemoteCertificate()
 		{
-			SslInfo sslInfoObject=new SslInfo(ContextHandle);
+			SslInfo sslInfo=new SslInfo(ContextHandle);
 
-			string subject=sslInfoObject.RemoteCertificate.GetName();
+			string subject=sslInfo.RemoteCertificate.GetName();
 
 			bool hostNameMatch=true;
 
@@ -362,7 +353,7 @@ namespace Licensing
 
 			chain.ChainPolicy.RevocationMode=checkCertRevocationStatus?X509RevocationMode.Online:X509RevocationMode.NoCheck;
 			chain.ChainPolicy.RevocationFlag=X509RevocationFlag.ExcludeRoot;
-			chain.Build(sslInfoObject.RemoteCertificate);
+			chain.Build(sslInfo.RemoteCertificate);
 
 			if(_CertificateValidationCallback!=null)
 			{
@@ -372,10 +363,10 @@ namespace Licensing
 					sslPolicyErrors|=SslPolicyErrors.RemoteCertificateChainErrors;
 				if(!hostNameMatch)
 					sslPolicyErrors|=SslPolicyErrors.RemoteCertificateNameMismatch;
-				if(sslInfoObject.RemoteCertificate==null)
+				if(sslInfo.RemoteCertificate==null)
 					sslPolicyErrors|=SslPolicyErrors.RemoteCertificateNotAvailable;
 
-				if(!_CertificateValidationCallback(this,sslInfoObject.RemoteCertificate,null,sslPolicyErrors))
+				if(!_CertificateValidationCallback(this,sslInfo.RemoteCertificate,null,sslPolicyErrors))
 					throw new AuthenticationException("User chose not to authenticate remote certificate.");
 			}
 			else
@@ -384,7 +375,7 @@ namespace Licensing
 					throw new AuthenticationException("The remote certificate is invalid according to the validation procedure.");
 				else if(!hostNameMatch)
 					throw new AuthenticationException("Target name <"+_destinationHost+"> does not match server certificate name <"+subject+">. Authentication failed.");
-				else if(sslInfoObject.RemoteCertificate==null)
+				else if(sslInfo.RemoteCertificate==null)
 					throw new AuthenticationException("The remote certificate is missing.");
 			}
 		}
@@ -393,7 +384,7 @@ namespace Licensing
 		{
 			if(_CertificateSelectionCallback!=null)
 			{
-				SslInfo sslInfoObject=new SslInfo(ContextHandle);
+				SslInfo sslInfo=new SslInfo(ContextHandle);
 
 				SecPkgContext_IssuerListInfoEx issuerList=new SecPkgContext_IssuerListInfoEx();
 				QueryContextAttribute(ref issuerList);
@@ -402,19 +393,19 @@ namespace Licensing
 				int size=Marshal.SizeOf(typeof(CERT_NAME_BLOB));
 				for(int i=0;i<issuerList.cIssuers;++i)
 				{
-					CERT_NAME_BLOB issuerBlob=(CERT_NAME_BLOB)Marshal.PtrToStructure(new IntPtr(((IntPtr)issuerList.paIssuers).ToInt64()+size*i),typeof(CERT_NAME_BLOB));
+					CERT_NAME_BLOB issuerBlob=(CERT_NAME_BLOB)Marshal.PtrToStructure(new IntPtr(issuerList.paIssuers.ToInt64()+size*i),typeof(CERT_NAME_BLOB));
 
-					int cbSize=CertNameToStr(CryptConstants.SECPKG_CRED_INBOUND,ref issuerBlob,CryptConstants.CERT_X500_NAME_STR_REVERSED,IntPtr.Zero,0);
-					IntPtr DistinguishedName=Marshal.AllocHGlobal(cbSize);
-					CertNameToStr(CryptConstants.SECPKG_CRED_INBOUND,ref issuerBlob,CryptConstants.CERT_X500_NAME_STR_REVERSED,DistinguishedName,cbSize);
+					int cbSize=CertNameToStr(CryptConstants.X509_ASN_ENCODING,ref issuerBlob,CryptConstants.CERT_X500_NAME_STR_REVERSED,IntPtr.Zero,0);
+					IntPtr distinguishedName=Marshal.AllocHGlobal(cbSize);
+					CertNameToStr(CryptConstants.X509_ASN_ENCODING,ref issuerBlob,CryptConstants.CERT_X500_NAME_STR_REVERSED,distinguishedName,cbSize);
 					byte[] bytes=new byte[cbSize];
 					for(int j=0;j<cbSize;j++)
-						bytes[j]=Marshal.ReadByte(DistinguishedName,j);
+						bytes[j]=Marshal.ReadByte(distinguishedName,j);
 					issuers.Add(Encoding.ASCII.GetString(bytes,0,cbSize));
-					Marshal.FreeHGlobal(DistinguishedName);
+					Marshal.FreeHGlobal(distinguishedName);
 				}
 
-				X509Certificate clientCertificate=_CertificateSelectionCallback(this,_destinationHost,clientCertificates,sslInfoObject.RemoteCertificate,(string[])issuers.ToArray(typeof(string)));
+				X509Certificate clientCertificate=_CertificateSelectionCallback(this,_destinationHost,clientCertificates,sslInfo.RemoteCertificate,(string[])issuers.ToArray(typeof(string)));
 
 				ApplyCertificate(clientCertificate);
 			}
@@ -474,8 +465,7 @@ namespace Licensing
 			int start=0;
 			int count=input.Length;
 
-			MemoryStream nextChunk;
-			nextChunk=new MemoryStream();
+			MemoryStream nextChunk=new MemoryStream();
 
 			SecBuffer[] buffers=new SecBuffer[4];
 
@@ -513,20 +503,20 @@ namespace Licensing
 						status=CryptoAPIConstants.SEC_OK;
 						break;
 					}
-					int dIndex=-1;
-					int eIndex=-1;
+					int dataIndex=-1;
+					int extraIndex=-1;
 					for (int i=0;i<4;i++) 
 					{
 						if(buffers[i].BufferType==BufferType.SECBUFFER_DATA) 
-							dIndex=i;
+							dataIndex=i;
 						if(buffers[i].BufferType==BufferType.SECBUFFER_EXTRA) 
-							eIndex=i;
+							extraIndex=i;
 					}
-					if(dIndex!=-1)
-						buffers[dIndex].WriteTo(nextChunk);
-					if(eIndex!=-1) 
+					if(dataIndex!=-1)
+						buffers[dataIndex].WriteTo(nextChunk);
+					if(extraIndex!=-1) 
 					{
-						start=(int)(((IntPtr)buffers[eIndex].pvBuffer).ToInt64()-((IntPtr)buffers[0].pvBuffer).ToInt64());
+						start=(int)(buffers[extraIndex].pvBuffer.ToInt64()-buffers[0].pvBuffer.ToInt64());
 						break;
 					}
 					start=input.Length;
@@ -538,15 +528,15 @@ namespace Licensing
 					break;
 			}
 
-			System.Runtime.InteropServices.Marshal.FreeHGlobal(buffers[0].pvBuffer);
+			Marshal.FreeHGlobal(buffers[0].pvBuffer);
 			output=nextChunk.ToArray();
 			return start;
 		}
 
-		void ProcessHandshake(byte[] freshBufferObject,int len,X509CertificateCollection clientCertificates)
+		void ProcessHandshake(byte[] received,int len,X509CertificateCollection clientCertificates)
 		{
-			SecBufferDesc ReceivedBuffers=new SecBufferDesc(1);
-			SecBufferDesc SendBuffers=new SecBufferDesc(2);
+			SecBufferDesc SendBuffers=new SecBufferDesc(1);
+			SecBufferDesc ReceivedBuffers=new SecBufferDesc(2);
 			SecBuffer[] ReceivedToken=new SecBuffer[2];
 			SecBuffer[] SendToken=new SecBuffer[1];
 
@@ -554,7 +544,7 @@ namespace Licensing
 			{
 				CryptoAPIConstants status;
 
-				InitializeConstants serverRequiredAttributes=
+				InitializeConstants contextRequirements=
 					InitializeConstants.ISC_REQ_EXTENDED_ERROR|
 					InitializeConstants.ISC_REQ_ALLOCATE_MEMORY|
 					InitializeConstants.ISC_REQ_CONFIDENTIALITY|
@@ -562,37 +552,37 @@ namespace Licensing
 					InitializeConstants.ISC_REQ_REPLAY_DETECT|
 					InitializeConstants.ISC_REQ_SEQUENCE_DETECT;
 				if(clientCertRequired && !IsClient)
-					serverRequiredAttributes|=InitializeConstants.ISC_REQ_MUTUAL_AUTH;
+					contextRequirements|=InitializeConstants.ISC_REQ_MUTUAL_AUTH;
 
 				SendToken[0].BufferType=BufferType.SECBUFFER_TOKEN;
 				ReceivedToken[0].BufferType=BufferType.SECBUFFER_TOKEN;
 
 				if(AuthenticationSuccess)
 				{
-					SecBufferDesc ReceivedBuffers1=new SecBufferDesc(1);
-					SecBuffer[] ReceivedToken2=new SecBuffer[1];
-					ReceivedToken2[0].BufferType=BufferType.SECBUFFER_TOKEN;
-					ReceivedToken2[0].pvBuffer=Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
-					uint renegotiate=1;
-					Marshal.StructureToPtr(renegotiate,ReceivedToken2[0].pvBuffer,false);
-					ReceivedToken2[0].cbBuffer=Marshal.SizeOf(typeof(IntPtr));
-					ReceivedBuffers1.SetBuffers(ReceivedToken2);
-					ThrowIfError(ApplyControlToken(ref ReceivedBuffers1));
-					Marshal.FreeHGlobal(ReceivedToken2[0].pvBuffer);
-					ReceivedBuffers1.Dispose();
+					SecBufferDesc ControlBuffers=new SecBufferDesc(1);
+					SecBuffer[] ControlToken=new SecBuffer[1];
+					ControlToken[0].BufferType=BufferType.SECBUFFER_TOKEN;
+					ControlToken[0].pvBuffer=Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
+					uint shutdown=1; // SCHANNEL_SHUTDOWN
+					Marshal.StructureToPtr(shutdown,ControlToken[0].pvBuffer,false);
+					ControlToken[0].cbBuffer=Marshal.SizeOf(typeof(IntPtr));
+					ControlBuffers.SetBuffers(ControlToken);
+					ThrowIfError(ApplyControlToken(ref ControlBuffers));
+					Marshal.FreeHGlobal(ControlToken[0].pvBuffer);
+					ControlBuffers.Dispose();
 				}
 
 				SendToken[0].cbBuffer=0;
 				SendToken[0].pvBuffer=IntPtr.Zero;
-				ReceivedBuffers.SetBuffers(SendToken);
+				SendBuffers.SetBuffers(SendToken);
 
-				if(freshBufferObject!=null)
+				if(received!=null)
 				{
 					if(holdBuffer==null)
 						holdBuffer=new MemoryStream();
-					holdBuffer.Write(freshBufferObject,0,len);
-					freshBufferObject=holdBuffer.ToArray();
-					len=freshBufferObject.Length;
+					holdBuffer.Write(received,0,len);
+					received=holdBuffer.ToArray();
+					len=received.Length;
 
 					ReceivedToken[0].cbBuffer=len;
 					ReceivedToken[0].BufferType=BufferType.SECBUFFER_TOKEN;
@@ -601,42 +591,42 @@ namespace Licensing
 					ReceivedToken[1].BufferType=BufferType.SECBUFFER_EMPTY;
 
 					ReceivedToken[0].pvBuffer=Marshal.AllocHGlobal(len);
-					Marshal.Copy(freshBufferObject,0,ReceivedToken[0].pvBuffer,len);
+					Marshal.Copy(received,0,ReceivedToken[0].pvBuffer,len);
 
-					SendBuffers.SetBuffers(ReceivedToken);
+					ReceivedBuffers.SetBuffers(ReceivedToken);
 
 					if(IsClient)
-						status=InitializeSecurityContext(serverRequiredAttributes,ref SendBuffers,ref ReceivedBuffers);
+						status=InitializeSecurityContext(contextRequirements,ref ReceivedBuffers,ref SendBuffers);
 					else
 					{
 						if(ContextHandle.dwLower==IntPtr.Zero)
-							status=AcceptSecurityContext(ref SendBuffers,serverRequiredAttributes,ref ReceivedBuffers);
+							status=AcceptSecurityContext(ref ReceivedBuffers,contextRequirements,ref SendBuffers);
 						else
-							status=AcceptSecurityContext(ref ContextHandle,ref SendBuffers,serverRequiredAttributes,ref ReceivedBuffers);
+							status=AcceptSecurityContext(ref ContextHandle,ref ReceivedBuffers,contextRequirements,ref SendBuffers);
 					}
 
 					if(status == CryptoAPIConstants.SEC_E_INCOMPLETE_MESSAGE)
 						return;
 
 					holdBuffer=null;
-					ReceivedToken=SendBuffers.GetBuffers();
+					ReceivedToken=ReceivedBuffers.GetBuffers();
 
 					if(status==CryptoAPIConstants.SEC_I_CONTINUE_NEEDED)
 					{
 						if(ReceivedToken[1].BufferType==BufferType.SECBUFFER_EXTRA)
 						{
-							for(int xCurByte=0;xCurByte<ReceivedToken[1].cbBuffer;xCurByte++)
+							for(int i=0;i<ReceivedToken[1].cbBuffer;i++)
 							{
-								freshBufferObject[xCurByte]=freshBufferObject[xCurByte+len-ReceivedToken[1].cbBuffer];
+								received[i]=received[i+len-ReceivedToken[1].cbBuffer];
 							}
-							ProcessHandshake(freshBufferObject,ReceivedToken[1].cbBuffer,clientCertificates);
+							ProcessHandshake(received,ReceivedToken[1].cbBuffer,clientCertificates);
 							return;
 						}
 					}
 					else if(status==CryptoAPIConstants.SEC_I_INCOMPLETE_CREDENTIALS)
 					{
 						AskForClientCertificate(clientCertificates);
-						ProcessHandshake(freshBufferObject,len,clientCertificates);
+						ProcessHandshake(received,len,clientCertificates);
 						return;
 					}
 					else switch(status)
@@ -644,7 +634,7 @@ namespace Licensing
 						case CryptoAPIConstants.SEC_OK:
 							{
 								if(8<(int)ReceivedToken[1].BufferType || ReceivedToken[1].BufferType==BufferType.SECBUFFER_EXTRA)
-									streamBuffer.Write(freshBufferObject,(len-ReceivedToken[1].cbBuffer),ReceivedToken[1].cbBuffer);
+									streamBuffer.Write(received,(len-ReceivedToken[1].cbBuffer),ReceivedToken[1].cbBuffer);
 								if(IsClient || clientCertRequired)
 									ReceivedRemoteCertificate();
 								AuthenticationSuccess=true;
@@ -657,20 +647,20 @@ namespace Licensing
 				{
 					if(!AuthenticationSuccess)
 					{
-						status=InitializeSecurityContext(_destinationHost,serverRequiredAttributes,ref ReceivedBuffers);
+						status=InitializeSecurityContext(_destinationHost,contextRequirements,ref SendBuffers);
 						ThrowIfError(status);
 					}
 					else
 					{
-						SendBuffers.SetBuffers(ReceivedToken);
+						ReceivedBuffers.SetBuffers(ReceivedToken);
 						if(IsClient)
-							status=InitializeSecurityContext(serverRequiredAttributes,ref SendBuffers,ref ReceivedBuffers);
+							status=InitializeSecurityContext(contextRequirements,ref ReceivedBuffers,ref SendBuffers);
 						else
-							status=AcceptSecurityContext(ref ContextHandle,ref SendBuffers,serverRequiredAttributes,ref ReceivedBuffers);
+							status=AcceptSecurityContext(ref ContextHandle,ref ReceivedBuffers,contextRequirements,ref SendBuffers);
 					}
 				}
 
-				SendToken=ReceivedBuffers.GetBuffers();
+				SendToken=SendBuffers.GetBuffers();
 				if(SendToken[0].pvBuffer!=IntPtr.Zero)
 				{
 					MemoryStream curBytes=new MemoryStream(SendToken[0].cbBuffer);
@@ -680,8 +670,8 @@ namespace Licensing
 			}
 			finally
 			{
-				ReceivedBuffers.Dispose();
 				SendBuffers.Dispose();
+				ReceivedBuffers.Dispose();
 				if(ReceivedToken[0].pvBuffer!=IntPtr.Zero)
 					Marshal.FreeHGlobal(ReceivedToken[0].pvBuffer);
 
@@ -697,8 +687,7 @@ namespace Licensing
 				throw new ArgumentOutOfRangeException("count","Value must be greater than 0.");
 			if(!AuthenticationSuccess)
 			{
-				count=InnerStream.Read(buffer,offset,size);
-				return count;
+				return InnerStream.Read(buffer,offset,size);
 			}
 
 			count=outBuffer.Read(buffer,offset,size);
@@ -730,8 +719,7 @@ namespace Licensing
 					{
 						if(!AuthenticationSuccess)
 						{
-							count=Read(buffer,offset,size);
-							return count;
+							return Read(buffer,offset,size);
 						}
 						count=InnerStream.Read(buffer,offset,size);
 						streamBuffer.Write(buffer,offset,count);
@@ -763,7 +751,7 @@ namespace Licensing
 				base.Write(buffer,offset,count);
 			else
 			{
-				int lExtra;
+				int recordLength;
 				MemoryStream memoryStream=new MemoryStream();
 				SecBuffer[] buffers=new SecBuffer[3];
 
@@ -789,11 +777,11 @@ namespace Licensing
 					ThrowIfError(EncryptMessage(ref outSecBuffers));
 					buffers=outSecBuffers.GetBuffers();
 
-					lExtra=buffers[0].cbBuffer+buffers[1].cbBuffer+buffers[2].cbBuffer;
+					recordLength=buffers[0].cbBuffer+buffers[1].cbBuffer+buffers[2].cbBuffer;
 					Marshal.Copy(headerPtr,writeBuffer,0,buffers[0].cbBuffer);
 					Marshal.Copy(messagePtr,writeBuffer,buffers[0].cbBuffer,buffers[1].cbBuffer);
 					Marshal.Copy(trailerPtr,writeBuffer,buffers[0].cbBuffer+buffers[1].cbBuffer,buffers[2].cbBuffer);
-					memoryStream.Write(writeBuffer,0,lExtra);
+					memoryStream.Write(writeBuffer,0,recordLength);
 
 					offset+=countToEncrypt;
 					count-=countToEncrypt;

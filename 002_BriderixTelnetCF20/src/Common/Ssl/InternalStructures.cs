@@ -12,9 +12,9 @@ namespace Briderix.Common
       internal IntPtr pvBuffer; // Pointer to the buffer.
 
       internal void WriteTo( System.IO.MemoryStream stream ) {
-         byte[] _Bytes = new byte[cbBuffer];
-         Marshal.Copy( pvBuffer, _Bytes, 0, cbBuffer );
-         stream.Write( _Bytes, 0, cbBuffer );
+         byte[] bytes = new byte[cbBuffer];
+         Marshal.Copy( pvBuffer, bytes, 0, cbBuffer );
+         stream.Write( bytes, 0, cbBuffer );
       }
    }
 
@@ -34,15 +34,15 @@ namespace Briderix.Common
 
       internal void SetBuffers( SecBuffer[] secBuffers ) {
          for (int i = 0; i < cBuffers; i++)
-            Marshal.StructureToPtr( secBuffers[i], new IntPtr( ( (IntPtr)pvBuffers ).ToInt64( ) + ( Marshal.SizeOf( typeof( SecBuffer ) ) * i ) ), false );
+            Marshal.StructureToPtr( secBuffers[i], new IntPtr( pvBuffers.ToInt64( ) + ( Marshal.SizeOf( typeof( SecBuffer ) ) * i ) ), false );
       }
 
       internal SecBuffer[] GetBuffers( ) {
-         SecBuffer[] _Buffers = new SecBuffer[cBuffers];
+         SecBuffer[] buffers = new SecBuffer[cBuffers];
          for (int i = 0; i < cBuffers; i++)
-            _Buffers[i] = (SecBuffer)Marshal.PtrToStructure( new IntPtr( ( (IntPtr)pvBuffers ).ToInt64( ) + ( Marshal.SizeOf( typeof( SecBuffer ) ) * i ) ), typeof( SecBuffer ) );
+            buffers[i] = (SecBuffer)Marshal.PtrToStructure( new IntPtr( pvBuffers.ToInt64( ) + ( Marshal.SizeOf( typeof( SecBuffer ) ) * i ) ), typeof( SecBuffer ) );
 
-         return _Buffers;
+         return buffers;
       }
 
       public void Dispose( ) {

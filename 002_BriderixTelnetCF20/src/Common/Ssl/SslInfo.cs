@@ -40,12 +40,12 @@ namespace Briderix.Common
 
 		public CipherAlgorithmType CipherAlgorithm
 		{
-			get { return m_ConnectionInfo.CypherAlgorithm; }
+			get { return m_ConnectionInfo.CipherAlgorithm; }
 		}
 
 		public int CipherStrength
 		{
-			get { return m_ConnectionInfo.CypherStrength; }
+			get { return m_ConnectionInfo.CipherStrength; }
 		}
 	
 		public HashAlgorithmType HashAlgorithm

@@ -56,8 +56,8 @@ namespace Briderix.Common
    internal struct SecPkgContext_ConnectionInfo
    {
       internal SslProtocol Protocol;
-      internal CipherAlgorithmType CypherAlgorithm;
-      internal int CypherStrength;
+      internal CipherAlgorithmType CipherAlgorithm;
+      internal int CipherStrength;
       internal HashAlgorithmType HashAlgorithm;
       internal int HashStrength;
       internal ExchangeAlgorithmType KeyExchangeAlgorithm;
@@ -68,12 +68,13 @@ namespace Briderix.Common
    internal enum InitializeConstants : int
    {
       ISC_REQ_MUTUAL_AUTH = 0x00000002,
-      ISC_REQ_REPLAY_DETECT = 0x00000004, // equals SECPKG_ATTR_STREAM_SIZES, which QueryContextStreamSizes queries
+      ISC_REQ_REPLAY_DETECT = 0x00000004,
       ISC_REQ_SEQUENCE_DETECT = 0x00000008,
       ISC_REQ_CONFIDENTIALITY = 0x00000010,
       ISC_REQ_ALLOCATE_MEMORY = 0x00000100,
       ISC_REQ_EXTENDED_ERROR = 0x00004000,
       ISC_REQ_STREAM = 0x00008000,
+      SECPKG_ATTR_STREAM_SIZES = 0x04,
       SECPKG_ATTR_REMOTE_CERT_CONTEXT = 0x53,
       SECPKG_ATTR_LOCAL_CERT_CONTEXT = 0x54,
       SECPKG_ATTR_ISSUER_LIST_EX = 0x59,
