@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.IO;
+using System.Threading;
 using Briderix.Common;
 
 namespace Briderix.Telnet
@@ -75,13 +76,10 @@ namespace Briderix.Telnet
 
 		public void Start(RexecThreadStart worker, object state)
 		{
-			System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(this.ProcessWorkItem), new Briderix.Common.ComponentBase.WorkItem(worker, new object[]
-            {
-                state
-            }));
+			ThreadPool.QueueUserWorkItem(new WaitCallback(this.ProcessWorkItem), new ComponentBase.WorkItem(worker, new object[] { state }));
 		}
 
-		internal override void RunWorkItem(Briderix.Common.ComponentBase.WorkItem workItem)
+		internal override void RunWorkItem(ComponentBase.WorkItem workItem)
 		{
 			(workItem.Callback as RexecThreadStart).Invoke(this, workItem.Arguments[0]);
 		}

@@ -96,7 +96,7 @@ namespace Briderix.Telnet
 			if (buffer[0] == 1) throw new IOException(ReadToEnd().ToString());
 		}
 
-		#region ---- IWorker methods ----
+		#region ---- Worker methods ----
 		/// <summary>
 		/// Used to run a <see cref="RloginThreadStart">RloginThreadStart</see> delegate on a pool thread.
 		/// </summary>
@@ -107,9 +107,9 @@ namespace Briderix.Telnet
 			ThreadPool.QueueUserWorkItem(new WaitCallback(this.ProcessWorkItem),new ComponentBase.WorkItem(worker,new object[]{state}));
 		}
 		
-		internal override void RunWorkItem(ComponentBase.WorkItem worker)
+		internal override void RunWorkItem(ComponentBase.WorkItem workItem)
 		{
-			(worker.Callback as RloginThreadStart)(this,worker.Arguments[0]);
+			(workItem.Callback as RloginThreadStart)(this,workItem.Arguments[0]);
 		}
 		#endregion
 	}

@@ -82,13 +82,13 @@ namespace Briderix.Telnet
 			buffer[i++] = 0;
 			Write(buffer);
 
-			int j = GetStream().Read(buffer,0,1);
+			int length = GetStream().Read(buffer,0,1);
 
-			if (j == 0) throw new IOException("Connection dropped by server with no error code");
+			if (length == 0) throw new IOException("Connection dropped by server with no error code");
 			if (buffer[0] == 1) throw new IOException(ReadToEnd().ToString());
 		}
 
-		#region ---- IWorker methods ----
+		#region ---- Worker methods ----
 		/// <summary>
 		/// Used to run a <see cref="RshThreadStart">RshThreadStart</see> delegate on a pool thread.
 		/// </summary>

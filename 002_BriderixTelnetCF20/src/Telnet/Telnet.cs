@@ -281,10 +281,10 @@ namespace Briderix.Telnet
 			set
 			{
 				Option opt = stream.ClientOptions.Find(OptionCode.TerminalType);
-				byte[] temp = Encoding.GetBytes(value);
-				byte[] subOption = new byte[temp.Length + 1];
+				byte[] terminalType = Encoding.GetBytes(value);
+				byte[] subOption = new byte[terminalType.Length + 1];
 
-				Array.Copy(temp,0,subOption,1,temp.Length);
+				Array.Copy(terminalType,0,subOption,1,terminalType.Length);
 				subOption[0] = (byte)StateCode.Is;
 				if (value != "")
 				{
@@ -318,14 +318,14 @@ namespace Briderix.Telnet
 				}
 				else
 				{
-					byte[] temp = new byte[4];
-					temp[0] = (byte)(value.Width / 0x100);
-					temp[1] = (byte)(value.Width % 0x100);
-					temp[2] = (byte)(value.Height / 0x100);
-					temp[3] = (byte)(value.Height % 0x100);
+					byte[] subOption = new byte[4];
+					subOption[0] = (byte)(value.Width / 0x100);
+					subOption[1] = (byte)(value.Width % 0x100);
+					subOption[2] = (byte)(value.Height / 0x100);
+					subOption[3] = (byte)(value.Height % 0x100);
 
-					if (opt == null) stream.ClientOptions.Add(new Option(OptionCode.WindowSize,temp));
-					else opt.SubOption = temp;
+					if (opt == null) stream.ClientOptions.Add(new Option(OptionCode.WindowSize,subOption));
+					else opt.SubOption = subOption;
 				}
 			}
 		}
@@ -356,32 +356,32 @@ namespace Briderix.Telnet
 		/// <returns>Returns all data up to and including the command prompt.</returns>
 		public Data Login(string usernamePrompt,string username,string passwordPrompt,string password,string commandPrompt,int timeout)
 		{
-			int temp = SocketOption.ReceiveTimeout;
+			int receiveTimeout = SocketOption.ReceiveTimeout;
 
 			SocketOption.ReceiveTimeout = timeout;
 			try
 			{
-				MemoryStream stream = new MemoryStream();
+				MemoryStream received = new MemoryStream();
 
 				Data data = Read(usernamePrompt);
 				if (data.Delimiter == null) throw new SocketException(10060);
 				
-				stream.Write(data.Buffer,0,data.Count);
+				received.Write(data.Buffer,0,data.Count);
 				Write(username + defaultEOL);
 			
 				data = Read(passwordPrompt);
 				if (data.Delimiter == null) throw new SocketException(10060);
 				
-				stream.Write(data.Buffer,0,data.Count);
+				received.Write(data.Buffer,0,data.Count);
 				Write(password + defaultEOL);
 			
 				data = Read(commandPrompt);
 				if (data.Delimiter == null) throw new SocketException(10060);
 
-				stream.Write(data.Buffer,0,data.Count);
-				return new Data(stream.GetBuffer(),0,(int)stream.Length,Encoding);
+				received.Write(data.Buffer,0,data.Count);
+				return new Data(received.GetBuffer(),0,(int)received.Length,Encoding);
 			}
-			finally { SocketOption.ReceiveTimeout = temp; }
+			finally { SocketOption.ReceiveTimeout = receiveTimeout; }
 		}
 
 		/// <summary>
@@ -439,18 +439,18 @@ namespace Briderix.Telnet
 				options.Remove(options.Find(code));
 			else
 			{
-				Option o = options.Find(code);
-				if (o == null)
+				Option option = options.Find(code);
+				if (option == null)
 					options.Add(new Option(code,null,optionState));
 				else
-					o.State = optionState;
+					option.State = optionState;
 			}
 			if (State != ConnectionState.Closed)
 				stream.SendInitialRequests();			
 		}
 		#endregion
 
-		#region ---- IWorker methods ----
+		#region ---- Worker methods ----
 		/// <summary>
 		/// Used to run a <see cref="TelnetThreadStart">TelnetThreadStart</see> delegate on a pool thread.
 		/// </summary>

@@ -35,10 +35,10 @@ namespace TelnetProtocol
 		#region Constructors
 		internal TelnetStream(Telnet telnet)
 		{
-			SetupEdition(telnet);
+			Initialize(telnet);
 		}
 
-		private void SetupEdition(Telnet telnet)
+		private void Initialize(Telnet telnet)
 		{
 			this._SocketBuffer = new byte[1024];
 			this._Buffer = new byte[1024];
@@ -125,28 +125,28 @@ namespace TelnetProtocol
 					{
 						if (x == iacLocation+1)
 						{
-							if (this._SocketBuffer[x] == (byte)255)
+							if (this._SocketBuffer[x] == (byte)Command.IAC)
 							{
-								this._Buffer[this._BufferSize++] = 255;
+								this._Buffer[this._BufferSize++] = (byte)Command.IAC;
 								iacLocation = -1;
 							}
-							else if ((this._SocketBuffer[x] > (byte)240) && (this._SocketBuffer[x] < (byte)250))
+							else if ((this._SocketBuffer[x] > (byte)Command.SE) && (this._SocketBuffer[x] < (byte)Command.SB))
 							{
 								this.IACSequenceComplete(this._SocketBuffer,iacLocation+1,1);
 								iacLocation = -1;
 							}
-							else if (this._SocketBuffer[x] <= (byte)240)
+							else if (this._SocketBuffer[x] <= (byte)Command.SE)
 							{
 								this._Buffer[this._BufferSize++] = this._SocketBuffer[x];
 								iacLocation = -1;
 							}
 						}
-						else if ((x == iacLocation + 2) && (this._SocketBuffer[x-1] > 250) && (this._SocketBuffer[x-1] < 255))
+						else if ((x == iacLocation + 2) && (this._SocketBuffer[x-1] > (byte)Command.SB) && (this._SocketBuffer[x-1] < (byte)Command.IAC))
 						{
 							this.IACSequenceComplete(this._SocketBuffer,iacLocation+1,2);
 							iacLocation = -1;
 						}
-						else if (this._SocketBuffer[x] == (byte) 240 && this._SocketBuffer[x-1] == (byte) 255)
+						else if (this._SocketBuffer[x] == (byte)Command.SE && this._SocketBuffer[x-1] == (byte)Command.IAC)
 						{
 							IACSequenceComplete(this._SocketBuffer,iacLocation+1,(x-iacLocation)+1);
 							iacLocation = -1;
@@ -157,7 +157,7 @@ namespace TelnetProtocol
 							}
 						}
 					}				
-					else if (this._SocketBuffer[x] == (byte)255)
+					else if (this._SocketBuffer[x] == (byte)Command.IAC)
 					{
 						iacLocation = x;
 					}
@@ -281,7 +281,7 @@ namespace TelnetProtocol
 					code = (OptionCode) buffer[offset+1];					
 					option = this.ClientOptions.Find(code);
 					int q = offset+2;
-					while (buffer[q] != (byte)255)
+					while (buffer[q] != (byte)Command.IAC)
 					{
 						q++;
 					}
@@ -418,12 +418,12 @@ namespace TelnetProtocol
 			this._SendingOption = true;
 
 			byte[] buffer = new byte[options.Length+5];
-			buffer[0] = 255; //IAC
-			buffer[1] = 250; //SB
+			buffer[0] = (byte)Command.IAC;
+			buffer[1] = (byte)Command.SB;
 			buffer[2] = (byte)code;
 			Array.Copy(options,0,buffer,3,options.Length);
-			buffer[options.Length+3] = 255; //IAC
-			buffer[options.Length+4] = 240; //SE
+			buffer[options.Length+3] = (byte)Command.IAC;
+			buffer[options.Length+4] = (byte)Command.SE;
 
 			base.Write(buffer,0,buffer.Length);
 
@@ -435,7 +435,7 @@ namespace TelnetProtocol
 			this._SendingOption = true;
 
 			byte[] buffer = new byte[3];
-			buffer[0] = 255; //IAC
+			buffer[0] = (byte)Command.IAC;
 			buffer[1] = (byte)command;
 			buffer[2] = (byte)code;
 
@@ -447,7 +447,7 @@ namespace TelnetProtocol
 		public byte[] SendCommand(Command command)
 		{
 			byte[] buffer = new byte[2];
-			buffer[0] = 255;
+			buffer[0] = (byte)Command.IAC;
 			buffer[1] = (byte)command;
 			base.Write(buffer,0,2);
 			return buffer;
@@ -470,7 +470,7 @@ namespace TelnetProtocol
 				}
 
 				ms.WriteByte(buffer[x]);
-				if (buffer[x] == 255)
+				if (buffer[x] == (byte)Command.IAC)
 				{
 					ms.WriteByte(buffer[x]);
 				}
