@@ -458,8 +458,8 @@ namespace Briderix.Common
 					}
 					else
 					{
-						LingerOption Option = new LingerOption(false, 0);
-						socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, Option);
+						LingerOption lingerOption = new LingerOption(false, 0);
+						socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, lingerOption);
 						socket.Close();
 					}
 					this.networkStream = null;

@@ -8,7 +8,7 @@ namespace Briderix.Common
 		private Socket socket = null;
 		private int readTimeout = 0;
 
-		internal NetworkStream() : base((Socket)null)
+		internal NetworkStream() : base(null)
 		{
 		}
 

@@ -1,6 +1,5 @@
 namespace Briderix.Common
 {
-#region Save
    using System;
    using System.Text;
 
@@ -69,5 +68,4 @@ namespace Briderix.Common
          return Data.ToString();
       }
    }
-#endregion
 }

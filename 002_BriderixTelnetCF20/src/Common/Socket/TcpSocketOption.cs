@@ -52,14 +52,14 @@ namespace Briderix.Common
 			get
 			{
 				if (this.Owner.socket != null)
-					return Convert.ToBoolean(this.Owner.socket.GetSocketOption(SocketOptionLevel.Tcp,SocketOptionName.Debug));
+					return Convert.ToBoolean(this.Owner.socket.GetSocketOption(SocketOptionLevel.Tcp,SocketOptionName.NoDelay));
 				return this._NoDelay;
 			}
 			set
 			{
 				this._NoDelay = value;
 				if (this.Owner.socket != null)
-					this.Owner.socket.SetSocketOption(SocketOptionLevel.Tcp,SocketOptionName.Debug,(int)Convert.ToByte(this._NoDelay));
+					this.Owner.socket.SetSocketOption(SocketOptionLevel.Tcp,SocketOptionName.NoDelay,Convert.ToByte(this._NoDelay));
 			}
 		}
 		
@@ -74,7 +74,7 @@ namespace Briderix.Common
 			set {
 				this._OutOfBandInline = value;
 				if (this.Owner.socket != null)
-					this.Owner.socket.SetSocketOption(SocketOptionLevel.Socket,SocketOptionName.OutOfBandInline,(int)Convert.ToByte(this._OutOfBandInline));
+					this.Owner.socket.SetSocketOption(SocketOptionLevel.Socket,SocketOptionName.OutOfBandInline,Convert.ToByte(this._OutOfBandInline));
 			}
 		}
 
