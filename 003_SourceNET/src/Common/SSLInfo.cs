@@ -35,12 +35,12 @@ namespace Briderix.Common
 
 		public CipherAlgorithmType CipherAlgorithm
 		{
-			get { return _connectionInfo.CypherAlgorithm; }
+			get { return _connectionInfo.CipherAlgorithm; }
 		}
 
 		public int CipherStrength
 		{
-			get { return _connectionInfo.CypherStrength; }
+			get { return _connectionInfo.CipherStrength; }
 		}
 
 		public HashAlgorithmType HashAlgorithm
