@@ -438,7 +438,7 @@ namespace Briderix.Common
 			this.Close(true);
 		}
 
-		private void Close(bool exceptionOccured)
+		private void Close(bool abort)
 		{
 			lock (this)
 			{
@@ -450,7 +450,7 @@ namespace Briderix.Common
 					}
 					Socket socket = this.socket;
 					this.socket = null;
-					if (exceptionOccured)
+					if (abort)
 					{
 						LingerOption lingerOption = new LingerOption(true, 0);
 						socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, lingerOption);
@@ -482,7 +482,7 @@ namespace Briderix.Common
 		{
 			if (this.socket == null)
 			{
-				throw new SocketException(10057);
+				throw new SocketException((int)SocketError.NotConnected);
 			}
 			try
 			{
@@ -502,7 +502,7 @@ namespace Briderix.Common
 					{
 						return new Data(buffer, 0, 0, this.Encoding);
 					}
-					else if (socketException.ErrorCode == 10060)
+					else if (socketException.ErrorCode == (int)SocketError.TimedOut)
 					{
                         this.socket.Blocking = false;
                         this.socket.Blocking = true;
@@ -569,7 +569,7 @@ namespace Briderix.Common
 			catch (Exception exception)
 			{
 				SocketException socketException = exception.InnerException as SocketException;
-				if (socketException != null && socketException.ErrorCode == 10060)
+				if (socketException != null && socketException.ErrorCode == (int)SocketError.TimedOut)
 				{
 					return new Data(preData.ToArray(), 0, (int)preData.Length, this.Encoding, null);
 				}

@@ -633,7 +633,7 @@ namespace Licensing
 					{
 						case CryptoAPIConstants.SEC_OK:
 							{
-								if(8<(int)ReceivedToken[1].BufferType || ReceivedToken[1].BufferType==BufferType.SECBUFFER_EXTRA)
+								if(BufferType.SECBUFFER_NEGOTIATION_INFO<ReceivedToken[1].BufferType || ReceivedToken[1].BufferType==BufferType.SECBUFFER_EXTRA)
 									streamBuffer.Write(received,(len-ReceivedToken[1].cbBuffer),ReceivedToken[1].cbBuffer);
 								if(IsClient || clientCertRequired)
 									ReceivedRemoteCertificate();

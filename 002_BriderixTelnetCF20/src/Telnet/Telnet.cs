@@ -364,19 +364,19 @@ namespace Briderix.Telnet
 				MemoryStream received = new MemoryStream();
 
 				Data data = Read(usernamePrompt);
-				if (data.Delimiter == null) throw new SocketException(10060);
+				if (data.Delimiter == null) throw new SocketException((int)SocketError.TimedOut);
 				
 				received.Write(data.Buffer,0,data.Count);
 				Write(username + defaultEOL);
 			
 				data = Read(passwordPrompt);
-				if (data.Delimiter == null) throw new SocketException(10060);
+				if (data.Delimiter == null) throw new SocketException((int)SocketError.TimedOut);
 				
 				received.Write(data.Buffer,0,data.Count);
 				Write(password + defaultEOL);
 			
 				data = Read(commandPrompt);
-				if (data.Delimiter == null) throw new SocketException(10060);
+				if (data.Delimiter == null) throw new SocketException((int)SocketError.TimedOut);
 
 				received.Write(data.Buffer,0,data.Count);
 				return new Data(received.GetBuffer(),0,(int)received.Length,Encoding);
