@@ -139,10 +139,10 @@ namespace Licensing
 				byte[] message=new byte[2048];
 				while(!AuthenticationSuccess)
 				{
-					int freshLength=InnerStream.Read(message,0,message.Length);
-					if(freshLength==0)
+					int length=InnerStream.Read(message,0,message.Length);
+					if(length==0)
 						throw new InvalidOperationException("Connection terminated by server during SSL handshake.");
-					ProcessHandshake(message,freshLength,clientCertificates);
+					ProcessHandshake(message,length,clientCertificates);
 				}
 
 				AllocateRecordBuffers();
@@ -167,11 +167,11 @@ namespace Licensing
 				byte[] message=new byte[1024];
 				while(!AuthenticationSuccess)
 				{
-					int freshLength=InnerStream.Read(message,0,message.Length);
-					if(freshLength==0)
+					int length=InnerStream.Read(message,0,message.Length);
+					if(length==0)
 						throw new InvalidOperationException("Connection terminated by server during SSL handshake.");
 
-					ProcessHandshake(message,freshLength,null);
+					ProcessHandshake(message,length,null);
 				}
 
 				AllocateRecordBuffers();

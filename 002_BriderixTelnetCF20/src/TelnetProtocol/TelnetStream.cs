@@ -280,13 +280,13 @@ namespace TelnetProtocol
 				case Command.SB:
 					code = (OptionCode) buffer[offset+1];					
 					option = this.ClientOptions.Find(code);
-					int q = offset+2;
-					while (buffer[q] != (byte)Command.IAC)
+					int end = offset+2;
+					while (buffer[end] != (byte)Command.IAC)
 					{
-						q++;
+						end++;
 					}
-					subOptions = new byte[q-offset-2];
-					Array.Copy(buffer,offset+2,subOptions,0,q-offset-2);
+					subOptions = new byte[end-offset-2];
+					Array.Copy(buffer,offset+2,subOptions,0,end-offset-2);
 					break;
 				default:
 					code = OptionCode.None;
